@@ -1,0 +1,7 @@
+namespace Startup
+{
+	internal class StartupBootstrap
+	{
+		public StartupBootstrap() {}
+	}
+}
