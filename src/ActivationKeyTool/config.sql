@@ -1,0 +1,2 @@
+CREATE TABLE Server (ActivationKey TEXT);
+INSERT INTO Server (ActivationKey) VALUES (NULL);
