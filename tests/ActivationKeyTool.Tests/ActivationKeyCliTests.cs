@@ -9,7 +9,8 @@ namespace ActivationKeyTool.Tests
 	public class ActivationKeyCliTests
 	{
 		private const string Usage = "-c config.sdf [-i infile|-e outfile] [-h]";
-		private static readonly string Key = new string('A', 60) + new string('B', 60) + new string('C', 10);
+		private static readonly string[] KeyLines = { new string('A', 60), new string('B', 60), new string('C', 10) };
+		private static readonly string Key = string.Concat(KeyLines);
 		private readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
 		// Starts the built tool as its own process, as a user does.
@@ -74,7 +75,7 @@ namespace ActivationKeyTool.Tests
 		public void ExportsToConsoleInLinesOf60() {
 			var r = Run("-c", Config(Key));
 			Assert.Equal(0, r.exit);
-			Assert.Equal(Key.Substring(0, 60) + "\n" + Key.Substring(60, 60) + "\n" + Key.Substring(120) + "\n", r.stdout);
+			Assert.Equal(string.Join("\n", KeyLines) + "\n", r.stdout);
 		}
 
 		[Fact]
@@ -82,8 +83,7 @@ namespace ActivationKeyTool.Tests
 			var r = Run("-c" + Config(Key), "-e", "key.txt");
 			Assert.Equal(0, r.exit);
 			Assert.Equal("Activation key successfully exported\n", r.stdout);
-			Assert.Equal(new[] { Key.Substring(0, 60), Key.Substring(60, 60), Key.Substring(120) },
-				File.ReadAllLines(Path.Combine(dir, "key.txt")));
+			Assert.Equal(KeyLines, File.ReadAllLines(Path.Combine(dir, "key.txt")));
 		}
 
 		[Fact]
