@@ -15,9 +15,8 @@ namespace ActivationKeyTool
 		/// </summary>
 		public static string ReadActivationKey(IDbConnection connection) {
 			string val = null;
-			string sql = "SELECT ActivationKey FROM Server";
 			using(IDbCommand cmd = connection.CreateCommand()) {
-				cmd.CommandText = sql;
+				cmd.CommandText = "SELECT ActivationKey FROM Server";
 				IDataReader r = cmd.ExecuteReader();
 				if(r.Read() && !r.IsDBNull(0))
 					val = (string) r[0];
@@ -101,10 +100,9 @@ namespace ActivationKeyTool
 							while((line = fileReader.ReadLine()) != null)
 								sb.Append(line.Trim());
 							string actKey = sb.ToString();
-							// Without a WHERE clause this sets the key on every Server row.
-							string sql = "Update [Server] SET [ActivationKey]=@key";
 							using(IDbCommand cmd = connection.CreateCommand()) {
-								cmd.CommandText = sql;
+								// Without a WHERE clause this sets the key on every Server row.
+								cmd.CommandText = "Update [Server] SET [ActivationKey]=@key";
 								IDbDataParameter param = cmd.CreateParameter();
 								param.ParameterName = "@key";
 								param.Value = actKey;
@@ -128,8 +126,7 @@ namespace ActivationKeyTool
 		}
 
 		private static void printUsage() {
-			string usageStatement = "-c config.sdf [-i infile|-e outfile] [-h]";
-			Console.Out.WriteLine(usageStatement);
+			Console.Out.WriteLine("-c config.sdf [-i infile|-e outfile] [-h]");
 			Console.Out.WriteLine("-c config.sdf   :  CompleteFTP configuration file");
 			Console.Out.WriteLine("-i infile       :  file to import activation key from");
 			Console.Out.WriteLine("-e outfile      :  file to dump activation key to");
