@@ -33,7 +33,7 @@ namespace ActivationKeyTool
 			string config = null;
 			string licFile = null;
 			bool export = false;
-			bool noargs = false;
+			bool badArgs = false;
 			bool help = false;
 
 			// process args
@@ -43,11 +43,11 @@ namespace ActivationKeyTool
 					case 'e': licFile = getopt.OptArg; export=true; break;
 					case 'h': help = true; break;
 					case 'i': licFile = getopt.OptArg; break;
-					default:  noargs = true; break;
+					default:  badArgs = true; break;
 				}
 
 			// check and process args
-			if(help || noargs) {
+			if(help || badArgs) {
 				printUsage();
 				Environment.Exit(0);
 			}
@@ -73,23 +73,23 @@ namespace ActivationKeyTool
 
 						// export license key
 						if(export) {
-							// A missing row or NULL key leaves s null, so s.Length throws; the
+							// A missing row or NULL key leaves actKey null, so actKey.Length throws; the
 							// catch below reports it and exits with 1.
-							string s = ReadActivationKey(connection);
+							string actKey = ReadActivationKey(connection);
 
 							if (licFile != null) {
 								StreamWriter writer = new StreamWriter(licFile);
 								// Splits the key into 60-character lines, e.g. 130 characters give
 								// 60, 60 and 10. A length that is an exact multiple of 60 ends
 								// with an empty line, which import ignores.
-								for(int i=0; i*60 <= s.Length; i++)
-									writer.WriteLine(s.Substring(i*60,Math.Min(60,s.Length-i*60)));
+								for(int i=0; i*60 <= actKey.Length; i++)
+									writer.WriteLine(actKey.Substring(i*60,Math.Min(60,actKey.Length-i*60)));
 								writer.Close();
 								Console.Out.WriteLine("Activation key successfully exported");
 							}
 							else {
-								for(int i=0; i*60 <= s.Length; i++)
-									Console.WriteLine(s.Substring(i*60,Math.Min(60,s.Length-i*60)));
+								for(int i=0; i*60 <= actKey.Length; i++)
+									Console.WriteLine(actKey.Substring(i*60,Math.Min(60,actKey.Length-i*60)));
 							}
 						}
 						// import license key
